@@ -1223,6 +1223,20 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>The nearest ancestor of type T in the visual tree, or null.</summary>
+    private static T? FindParent<T>(DependencyObject child) where T : DependencyObject
+    {
+        for (var parent = VisualTreeHelper.GetParent(child); parent is not null;
+             parent = VisualTreeHelper.GetParent(parent))
+        {
+            if (parent is T match)
+            {
+                return match;
+            }
+        }
+        return null;
+    }
+
     private void LstHistory_KeyDown(object sender, KeyEventArgs e)
     {
         if (lstHistory.SelectedItem is not HistoryVm vm)
