@@ -1,4 +1,5 @@
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
@@ -72,6 +73,86 @@ public static class ShotMath
     /// Choices 1..3 mean 3, 5 and 10 seconds; any other index means no delay.
     /// </summary>
     public static int DelaySeconds(int index)=>index switch{1=>3,2=>5,3=>10,_=>0};
+}
+
+/// <summary>
+/// The screen side of a capture, through Win32 and GDI. All coordinates are physical screen
+/// pixels (the app manifest declares per-monitor DPI awareness); X and Y may be negative.
+/// </summary>
+public static class ScreenGrab
+{
+    [StructLayout(LayoutKind.Sequential)] private struct RECT { public int Left,Top,Right,Bottom; }
+    [StructLayout(LayoutKind.Sequential)] private struct POINT { public int X,Y; }
+    [StructLayout(LayoutKind.Sequential)] private struct MONITORINFO { public int Size; public RECT Monitor,Work; public uint Flags; }
+    private delegate bool MonitorEnumProc(nint monitor,nint hdc,ref RECT bounds,nint data);
+    private delegate bool WindowEnumProc(nint hWnd,nint data);
+    private const uint MONITOR_DEFAULTTONEAREST=2;
+    private const int DWMWA_EXTENDED_FRAME_BOUNDS=9,DWMWA_CLOAKED=14;
+
+    [DllImport("user32.dll")] private static extern bool EnumDisplayMonitors(nint hdc,nint clip,MonitorEnumProc proc,nint data);
+    [DllImport("user32.dll")] private static extern nint MonitorFromPoint(POINT pt,uint flags);
+    [DllImport("user32.dll")] private static extern bool GetMonitorInfo(nint monitor,ref MONITORINFO info);
+    [DllImport("user32.dll")] private static extern bool GetCursorPos(out POINT pt);
+    [DllImport("user32.dll")] private static extern bool EnumWindows(WindowEnumProc proc,nint data);
+    [DllImport("user32.dll")] private static extern bool IsWindowVisible(nint hWnd);
+    [DllImport("user32.dll")] private static extern bool GetWindowRect(nint hWnd,out RECT rect);
+    [DllImport("user32.dll")] private static extern int GetWindowTextLength(nint hWnd);
+    [DllImport("user32.dll",CharSet=CharSet.Unicode)] private static extern int GetWindowText(nint hWnd,char[] text,int max);
+    [DllImport("dwmapi.dll")] private static extern int DwmGetWindowAttribute(nint hWnd,int attr,out RECT value,int size);
+    [DllImport("dwmapi.dll")] private static extern int DwmGetWindowAttribute(nint hWnd,int attr,out int value,int size);
+    [DllImport("gdi32.dll")] private static extern bool DeleteObject(nint obj);
+
+    private static Int32Rect ToRect(RECT r)=>new Int32Rect(r.Left,r.Top,r.Right-r.Left,r.Bottom-r.Top);
+
+    /// <summary>
+    /// The whole virtual screen, all monitors, as a frozen 96-DPI image, and its bounds.
+    /// </summary>
+    public static (BitmapSource Image,Int32Rect Bounds) CaptureDesktop()
+    {
+        var monitors=new List<Int32Rect>();
+        EnumDisplayMonitors(0,0,(nint _,nint _,ref RECT r,nint _)=>{monitors.Add(ToRect(r));return true;},0);
+        var vb=ShotMath.VirtualBounds(monitors);
+        using var bmp=new Drawing.Bitmap(vb.Width,vb.Height);
+        using(var g=Drawing.Graphics.FromImage(bmp))g.CopyFromScreen(vb.X,vb.Y,0,0,new Drawing.Size(vb.Width,vb.Height));
+        nint hbmp=bmp.GetHbitmap();
+        try
+        {
+            var img=ImageFiles.Normalize96(Imaging.CreateBitmapSourceFromHBitmap(hbmp,0,Int32Rect.Empty,BitmapSizeOptions.FromEmptyOptions()));
+            img.Freeze();return (img,vb);
+        }
+        finally{DeleteObject(hbmp);}
+    }
+
+    /// <summary>
+    /// Visible top-level windows in Z order, topmost first, with their frames on screen.
+    /// </summary>
+    public static IReadOnlyList<WindowInfo> VisibleWindows()
+    {
+        var list=new List<WindowInfo>();
+        EnumWindows((h,_)=>
+        {
+            if(!IsWindowVisible(h))return true;
+            // Cloaked windows (another virtual desktop, a suspended app) are "visible" but not on
+            // screen.
+            if(DwmGetWindowAttribute(h,DWMWA_CLOAKED,out int cloaked,sizeof(int))==0&&cloaked!=0)return true;
+            // The DWM frame leaves out the invisible resize borders that GetWindowRect counts.
+            if(DwmGetWindowAttribute(h,DWMWA_EXTENDED_FRAME_BOUNDS,out RECT r,Marshal.SizeOf<RECT>())!=0&&!GetWindowRect(h,out r))return true;
+            var b=ToRect(r);if(b.Width<=0||b.Height<=0)return true;
+            var text=new char[GetWindowTextLength(h)+1];
+            list.Add(new WindowInfo(h,new string(text,0,GetWindowText(h,text,text.Length)),b));
+            return true;
+        },0);
+        return list;
+    }
+
+    public static (int X,int Y) Cursor(){GetCursorPos(out var p);return (p.X,p.Y);}
+
+    /// <summary>The bounds of the monitor at (or nearest to) that point.</summary>
+    public static Int32Rect MonitorAt(int x,int y)
+    {
+        var info=new MONITORINFO{Size=Marshal.SizeOf<MONITORINFO>()};
+        return GetMonitorInfo(MonitorFromPoint(new POINT{X=x,Y=y},MONITOR_DEFAULTTONEAREST),ref info)?ToRect(info.Monitor):Int32Rect.Empty;
+    }
 }
 
 public static class ShotNames
