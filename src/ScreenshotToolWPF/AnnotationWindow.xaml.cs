@@ -220,6 +220,7 @@ public partial class AnnotationWindow : Window
                 .IsChecked = true;
             return;
         }
+        _color = ((SolidColorBrush)swCustom.Background).Color;
         swCustom.IsChecked = true;
     }
 
