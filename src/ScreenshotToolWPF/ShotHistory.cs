@@ -26,14 +26,14 @@ public static class ShotHistory
             if(doc.RootElement.ValueKind!=JsonValueKind.Array)return list;
             foreach(var el in doc.RootElement.EnumerateArray())
             {
-                string? fn=el.TryGetProperty("FileName",out var f)?f.GetString():null;
+                string? fn=el.TryGetProperty("FileName",out var f)&&f.ValueKind==JsonValueKind.String?f.GetString():null;
                 if(!IsSafeFileName(fn))continue;
                 if(!File.Exists(Path.Combine(imagesDir,fn!)))continue;
                 var e=new HistoryEntry{FileName=fn!};
-                if(el.TryGetProperty("Time",out var t)&&t.TryGetDateTime(out var dt))e.Time=dt;
-                else if(el.TryGetProperty("Ts",out var ts)&&ts.TryGetInt64(out var ticks))e.Time=new DateTime(ticks);
-                if(el.TryGetProperty("Width",out var w)&&w.TryGetInt32(out int wi))e.Width=wi;
-                if(el.TryGetProperty("Height",out var h)&&h.TryGetInt32(out int hi))e.Height=hi;
+                if(el.TryGetProperty("Time",out var t)&&t.ValueKind==JsonValueKind.String&&t.TryGetDateTime(out var dt))e.Time=dt;
+                else if(el.TryGetProperty("Ts",out var ts)&&ts.ValueKind==JsonValueKind.Number&&ts.TryGetInt64(out var ticks))e.Time=new DateTime(ticks);
+                if(el.TryGetProperty("Width",out var w)&&w.ValueKind==JsonValueKind.Number&&w.TryGetInt32(out int wi))e.Width=wi;
+                if(el.TryGetProperty("Height",out var h)&&h.ValueKind==JsonValueKind.Number&&h.TryGetInt32(out int hi))e.Height=hi;
                 if(el.TryGetProperty("SavedPath",out var sp)&&sp.ValueKind==JsonValueKind.String)e.SavedPath=sp.GetString();
                 list.Add(e);
             }
