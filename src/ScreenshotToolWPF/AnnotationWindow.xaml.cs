@@ -862,6 +862,7 @@ public partial class AnnotationWindow : Window
     internal bool SaveInPlace()
     {
         BitmapSource flat;
+        bool copied = false;
         // A failure in either write leaves the window dirty and returns false, which keeps the
         // window open when closing.
         try
@@ -870,7 +871,10 @@ public partial class AnnotationWindow : Window
             ImageFiles.Save(flat, _targetPath!, 92);
             // Also update the screenshot file, if its folder still exists.
             if (_savedPath != null && Directory.Exists(System.IO.Path.GetDirectoryName(_savedPath)))
+            {
                 ImageFiles.Save(flat, _savedPath, 92);
+                copied = true;
+            }
         }
         catch (Exception ex)
         {
@@ -878,7 +882,7 @@ public partial class AnnotationWindow : Window
             return false;
         }
         _dirty = false;
-        lblStatus.Text = _savedPath != null
+        lblStatus.Text = copied
             ? string.Format(_t("editor_saved_to"), _savedPath)
             : _t("editor_saved");
         // Raised only after every write succeeded, with the same bitmap that was written.
