@@ -1289,7 +1289,7 @@ public partial class MainWindow : Window
                 && remote > local)
             {
                 // Stored so ApplyLanguage can redraw the banner in another language.
-                _updateVersion = remote.ToString(3);
+                _updateVersion = remote.ToString(remote.Build < 0 ? 2 : 3);
                 lblBannerMsg.Text = string.Format(T("update_msg"), _updateVersion);
                 lblBannerDownload.Text = T("update_download");
                 bannerPanel.Visibility = Visibility.Visible;
