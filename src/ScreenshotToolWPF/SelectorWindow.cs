@@ -346,8 +346,9 @@ public sealed class SelectorWindow : Window
             return;
         }
         double sx = p.X * Sx, sy = p.Y * Sy;
-        // Viewbox snaps to the pixel the cursor is in, so sub-pixel movement is steady.
-        _loupeBrush.Viewbox = new Rect(Math.Floor(sx) - 7.5, Math.Floor(sy) - 7.5, 15, 15);
+        // Viewbox snaps to the pixel the cursor is in and centres it, so sub-pixel movement is
+        // steady.
+        _loupeBrush.Viewbox = new Rect(Math.Floor(sx) - 7, Math.Floor(sy) - 7, 15, 15);
         // Shows screen pixel coordinates, not image ones.
         _loupeText.Text = $"{(int)sx + _vb.X}, {(int)sy + _vb.Y}";
 
