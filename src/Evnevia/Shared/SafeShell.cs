@@ -40,7 +40,7 @@ internal static class SafeShell
     private static void Run(string args)
     {
         // UseShellExecute is false, so the exact executable path is run. Failures are ignored.
-        try { Process.Start(new ProcessStartInfo(ExplorerPath, args) { UseShellExecute = false }); }
+        try { Process.Start(new ProcessStartInfo(ExplorerPath, args) { UseShellExecute = false })?.Dispose(); }
         catch { }
     }
 }
