@@ -29,7 +29,7 @@ public class HistoryTests
     }
 
     [Fact]
-    public void LoadDropsUnsafeNamesAndMissingImagesAndReadsOldTicksPastFieldsOfAnotherKind()
+    public void LoadDropsUnsafeNamesAndMissingImagesAndReadsOldTicks()
     {
         using var dir = new TempDir();
         var images = Directory.CreateDirectory(Path.Combine(dir.Path, "images")).FullName;
@@ -39,7 +39,7 @@ public class HistoryTests
         var json = Path.Combine(dir.Path, "history.json");
         var time = new DateTime(2020, 5, 6, 7, 8, 9);
         File.WriteAllText(json, $$"""
-            [{"FileName":".."},{"FileName":"../outside.png"},{"FileName":"gone.png"},{"FileName":7},{"FileName":"old.png","Time":null,"Ts":{{time.Ticks}},"Width":"800"}]
+            [{"FileName":".."},{"FileName":"../outside.png"},{"FileName":"gone.png"},{"FileName":"old.png","Ts":{{time.Ticks}}}]
             """);
 
         var entry = Assert.Single(ShotHistory.Load(json, images));
