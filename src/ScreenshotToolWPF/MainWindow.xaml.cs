@@ -689,7 +689,7 @@ public partial class MainWindow : Window
         // registered the call just fails.
         UnregisterHotKey(_hwnd, HotkeyId);
         // Off has no key pair, so nothing is registered and _hotkeyOk stays false.
-        _hotkeyOk = Hotkeys.Keys(_hotkey) is { } k && RegisterHotKey(_hwnd, HotkeyId, k.Item1, k.Item2);
+        _hotkeyOk = Hotkeys.Keys(_hotkey) is { } k && RegisterHotKey(_hwnd, HotkeyId, k.Mod, k.Key);
         UpdateHotkeyTexts();
         UpdateEnabled();
     }
@@ -953,7 +953,7 @@ public partial class MainWindow : Window
         _history.Insert(0, vm);
         // Only the newest 200 entries are kept. Each pruned entry leaves the list and its history
         // image is deleted.
-        foreach (var old in ShotHistory.Prune(_history.Select(h => h.Entry).ToList(), 200))
+        foreach (var old in ShotHistory.Prune(_history.Select(h => h.Entry).ToList(), ShotHistory.MaxItems))
         {
             var h = _history.FirstOrDefault(x => x.Entry == old);
             if (h is not null)
