@@ -840,7 +840,7 @@ public partial class MainWindow : Window
             // before the desktop is grabbed. A delay of 5 s waits 5000 ms.
             await Task.Delay(delay > 0 ? delay * 1000 : 300);
 
-            var (screen, origin) = ScreenGrab.CaptureDesktop();
+            var (screen, virtualBounds) = ScreenGrab.CaptureDesktop();
             Int32Rect? rect;
             if (mode == CaptureMode.Full)
             {
@@ -848,7 +848,7 @@ public partial class MainWindow : Window
             }
             else
             {
-                var selector = new SelectorWindow(screen, origin, ScreenGrab.VisibleWindows(), mode,
+                var selector = new SelectorWindow(screen, virtualBounds, ScreenGrab.VisibleWindows(), mode,
                     T(mode == CaptureMode.Window ? "hint_window" : "hint_region"));
                 selector.ShowDialog();
                 rect = selector.Result;
