@@ -115,10 +115,9 @@ public sealed class SelectorWindow : Window
         // loupe's middle.
         lg.Children.Add(new Rectangle { Width = 1.5, Fill = new SolidColorBrush(Color.FromArgb(0xB0, Accent.R, Accent.G, Accent.B)) });
         lg.Children.Add(new Rectangle { Height = 1.5, Fill = new SolidColorBrush(Color.FromArgb(0xB0, Accent.R, Accent.G, Accent.B)) });
-        var lbl = new TextBlock { Foreground = System.Windows.Media.Brushes.White, FontSize = 10.5,
+        _loupeText = new TextBlock { Foreground = System.Windows.Media.Brushes.White, FontSize = 10.5,
             FontFamily = new FontFamily("Segoe UI"), HorizontalAlignment = HorizontalAlignment.Center,
             Margin = new Thickness(0, 3, 0, 1) };
-        _loupeText = lbl;
         var lstack = new StackPanel();
         lstack.Children.Add(new Border { BorderBrush = System.Windows.Media.Brushes.White, BorderThickness = new Thickness(1.5), Child = lg });
         lstack.Children.Add(_loupeText);
@@ -162,7 +161,7 @@ public sealed class SelectorWindow : Window
 
     private static Border MakeTag()
     {
-        var b = new Border
+        return new Border
         {
             Background = new SolidColorBrush(Color.FromArgb(0xEE, 0x08, 0x33, 0x44)),
             CornerRadius = new CornerRadius(4),
@@ -173,7 +172,6 @@ public sealed class SelectorWindow : Window
             Child = new TextBlock { Foreground = System.Windows.Media.Brushes.White, FontSize = 11.5,
                 FontFamily = new FontFamily("Segoe UI Semibold") },
         };
-        return b;
     }
 
     [DllImport("user32.dll")] private static extern bool SetWindowPos(nint hWnd, nint after,
